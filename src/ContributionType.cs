@@ -1,0 +1,14 @@
+using DocxFormatterApp;
+
+namespace DocxFormatterApp
+{
+    /// <summary>
+    /// Kind of passage each discussion segment is formatted as.
+    /// </summary>
+    public enum ContributionType
+    {
+        SomeoneWrote,
+        IxviroReplied,
+        Quote
+    }
+}
