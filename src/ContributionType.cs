@@ -7,7 +7,7 @@ namespace DocxFormatterApp
     /// </summary>
     public enum ContributionType
     {
-        SomeoneWrote,
+        PersonQuote,
         IxviroReplied,
         Quote
     }
