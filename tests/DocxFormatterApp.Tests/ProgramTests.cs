@@ -64,10 +64,12 @@ namespace DocxFormatterApp.Tests
         {
             string output = input + ".out.docx";
             string printed = RunProgram(input, output, name, order);
-            int start = printed.IndexOf("DEBUG: Formatted Content:\n") + "DEBUG: Formatted Content:\n".Length;
+            const string marker = "DEBUG: Formatted Content:\n";
+            int start = printed.IndexOf(marker) + marker.Length;
             int end = printed.IndexOf("Document formatting complete.");
             Assert.True(end > 0, printed);
-            return (printed.Substring(start, end - start).Trim(), output);
+            // Console.WriteLine adds one newline after the transcript.
+            return (printed.Substring(start, end - start - 1), output);
         }
 
         static string Block(string title, params string[] labelsAndTexts)
@@ -95,7 +97,7 @@ namespace DocxFormatterApp.Tests
             var (text, output) = Format(input, "", "D");
 
             Assert.Equal(Block("Topic one", "Someone wrote:", "Quoted passage", "Ixviro replied:", "First reply\nSecond reply",
-                "Quote:", "Styled quote", "Ixviro said:", "Last reply").Trim(), text);
+                "Quote:", "Styled quote", "Ixviro said:", "Last reply"), text);
             using var doc = WordprocessingDocument.Open(output, false);
             var main = doc.MainDocumentPart;
             var title = main.Document.Body.Elements<Paragraph>().Single(p => p.InnerText.StartsWith("Topic Title:"));
@@ -111,8 +113,8 @@ namespace DocxFormatterApp.Tests
 
             var (text, _) = Format(input, "Sam", "A");
 
-            Assert.Equal((Block("Older", "Sam said:", "Reply two") +
-                Block("Newer", "Someone wrote:", "Asked", "Sam replied:", "Reply one")).Trim(), text);
+            Assert.Equal(Block("Older", "Sam said:", "Reply two") +
+                Block("Newer", "Someone wrote:", "Asked", "Sam replied:", "Reply one"), text);
         }
 
         [Fact]
@@ -132,10 +134,10 @@ namespace DocxFormatterApp.Tests
 
             var (text, _) = Format(input, "", "D");
 
-            Assert.Equal((Block("Green title", "Ixviro said:", "Reply a") +
+            Assert.Equal(Block("Green title", "Ixviro said:", "Reply a") +
                 Block("Accent title", "Ixviro said:", "Reply b") +
                 Block("Heading title", "Ixviro said:", "Reply c", "Ixviro said:", "Reply d") +
-                Block("Field title", "Someone wrote:", "Asked", "Ixviro replied:", "Reply e")).Trim(), text);
+                Block("Field title", "Someone wrote:", "Asked", "Ixviro replied:", "Reply e"), text);
         }
 
         [Fact]
@@ -148,7 +150,7 @@ namespace DocxFormatterApp.Tests
             var (text, _) = Format(input, "", "D");
 
             Assert.Equal(Block("Title", "Someone wrote:", "Quote a", "Ixviro replied:", "Reply a", "Quote:", "Quote b",
-                "Ixviro said:", "Reply b", "Quote:", "Quote c", "Ixviro said:", "Reply c").Trim(), text);
+                "Ixviro said:", "Reply b", "Quote:", "Quote c", "Ixviro said:", "Reply c"), text);
         }
 
         [Fact]
