@@ -128,8 +128,9 @@ namespace DocxFormatterApp
          * the number of times each font size appears is counted.
          * 
          * If there are two or more sizes, the larger of the two most frequent
-         * sizes becomes the "quote font size". If there is only one size, that
-         * size is returned. Without any candidate, 26 half-points is used.
+         * sizes becomes the "quote font size". If there is only one size, no
+         * body paragraph is a quote by size, so one half-point above it is
+         * returned. Without any candidate, 26 half-points is used.
          * 
          * ------------------------------------------------------------------
          */
@@ -183,8 +184,8 @@ namespace DocxFormatterApp
             var sorted = bodySizes.OrderByDescending(kv => kv.Value).Select(kv => kv.Key).ToList();
             if (sorted.Count == 1)
             {
-                // Only one size => that is the quote size
-                return sorted[0];
+                // Only one size => body text only, so no paragraph reaches the quote size
+                return sorted[0] + 1;
             }
             else
             {
@@ -193,8 +194,7 @@ namespace DocxFormatterApp
                 int secondFrequent = sorted[1];
 
                 // Body text is assumed to have two common sizes, with quotes the larger one. For
-                // counts {24: 10, 28: 4, 32: 1}, the result is 28. With a single size, every body
-                // paragraph reaches it and becomes a quote.
+                // counts {24: 10, 28: 4, 32: 1}, the result is 28.
                 return Math.Max(mostFrequent, secondFrequent);
             }
         }

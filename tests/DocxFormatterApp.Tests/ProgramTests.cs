@@ -151,6 +151,11 @@ namespace DocxFormatterApp.Tests
 
             Assert.Equal(Block("Title", "Someone wrote:", "Quote a", "Ixviro replied:", "Reply a", "Quote:", "Quote b",
                 "Ixviro said:", "Reply b", "Quote:", "Quote c", "Ixviro said:", "Reply c"), text);
+
+            // With one body size there are no quotes by size.
+            (text, _) = Format(Docx(P("Title", color: Green), P("Reply a"), P("Reply b")), "", "D");
+
+            Assert.Equal(Block("Title", "Ixviro said:", "Reply a\nReply b"), text);
         }
 
         [Fact]
