@@ -626,11 +626,9 @@ namespace DocxFormatterApp
                 mainPart.Document = new Document(new Body());
                 var body = mainPart.Document.Body;
 
-                // The content was built with AppendLine, which uses Environment.NewLine. On
-                // Windows each line therefore keeps a trailing '\r', and that character is carried
-                // into the Text of every paragraph. Each blank line from AppendLine becomes an
-                // empty paragraph.
-                string[] lines = content.Split(new[] { "\n" }, StringSplitOptions.None);
+                // The content was built with AppendLine, which uses Environment.NewLine, so it is
+                // split on that. Each blank line from AppendLine becomes an empty paragraph.
+                string[] lines = content.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
                 int blockIndex = 0;
 
                 foreach (string line in lines)
@@ -665,10 +663,9 @@ namespace DocxFormatterApp
                             // blockIndex grows by one per title line, so "rLink0", "rLink1" and so
                             // on never repeat.
                             string relId = "rLink" + blockIndex;
-                            // new Uri throws on a relative or malformed link, for example one
-                            // taken from a HYPERLINK field. The exception ends the write, and the
-                            // finally block still disposes the package.
-                            mainPart.AddHyperlinkRelationship(new Uri(link), true, relId);
+                            // A link may be relative, for example one taken from a HYPERLINK field,
+                            // so both kinds are accepted.
+                            mainPart.AddHyperlinkRelationship(new Uri(link, UriKind.RelativeOrAbsolute), true, relId);
                             var hyperlink = new Hyperlink()
                             {
                                 Id = relId,
