@@ -1,5 +1,3 @@
-using DocxFormatterApp;
-
 namespace DocxFormatterApp
 {
     /// <summary>
