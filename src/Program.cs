@@ -153,7 +153,7 @@ namespace DocxFormatterApp
                         continue;
 
                     // Green or hyperlinked paragraphs are titles
-                    string linkUrl = GetFirstHyperlinkWithText(para, mainPart).Item1;
+                    string linkUrl = GetFirstHyperlinkWithText(para, mainPart).url;
                     // These title rules match those in ProcessDocument, so that titles never
                     // affect the size statistics.
                     bool isTitle = IsGreenParagraph(para, wordDoc) || !string.IsNullOrEmpty(linkUrl);
@@ -603,8 +603,7 @@ namespace DocxFormatterApp
                 sb.AppendLine();
             }
 
-            var result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         // Create output DOCX
@@ -613,8 +612,7 @@ namespace DocxFormatterApp
             // WordprocessingDocument.Create replaces an existing file as it is, so an existing
             // output is deleted first. Deleting fails if the file is open in Word, which is why
             // Main offers to close Word.
-            bool fileExists = File.Exists(filePath);
-            if (fileExists)
+            if (File.Exists(filePath))
             {
                 File.Delete(filePath);
             }
@@ -669,7 +667,7 @@ namespace DocxFormatterApp
                             var hyperlink = new Hyperlink()
                             {
                                 Id = relId,
-                                History = DocumentFormat.OpenXml.OnOffValue.FromBoolean(true)
+                                History = true
                             };
                             var linkRun = new Run(new Text(titlePart));
                             linkRun.RunProperties = new RunProperties();
@@ -680,16 +678,14 @@ namespace DocxFormatterApp
                         }
                         else
                         {
-                            var normalRun = new Run(new Text(titlePart));
-                            p.Append(normalRun);
+                            p.Append(new Run(new Text(titlePart)));
                         }
 
                         blockIndex++;
                     }
                     else
                     {
-                        var regRun = new Run(new Text(line));
-                        p.Append(regRun);
+                        p.Append(new Run(new Text(line)));
                     }
 
                     body.Append(p);
