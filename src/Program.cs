@@ -617,8 +617,7 @@ namespace DocxFormatterApp
                 File.Delete(filePath);
             }
 
-            var wordDoc = WordprocessingDocument.Create(filePath, WordprocessingDocumentType.Document);
-            try
+            using (var wordDoc = WordprocessingDocument.Create(filePath, WordprocessingDocumentType.Document))
             {
                 var mainPart = wordDoc.AddMainDocumentPart();
                 mainPart.Document = new Document(new Body());
@@ -692,13 +691,6 @@ namespace DocxFormatterApp
                 }
 
                 mainPart.Document.Save();
-            }
-            finally
-            {
-                if (wordDoc != null)
-                {
-                    wordDoc.Dispose();
-                }
             }
         }
     }
