@@ -77,15 +77,15 @@ namespace DocxFormatterApp
                 // Any answer other than "A" keeps the source order.
                 string ascOrDesc = Console.ReadLine().Trim().ToUpper();
 
-                // Step 1: Detect quote (large) font size
+                // Detect quote (large) font size
                 int dynamicLargeSize = DetectQuoteFontSize(inputPath);
                 Console.WriteLine($"DEBUG: Detected quote (large) font size = {dynamicLargeSize} (half-points).");
 
-                // Step 2: Process the doc using the detected size
+                // Process the doc using the detected size
                 List<ConversationBlock> blocks = ProcessDocument(inputPath, dynamicLargeSize);
                 Console.WriteLine($"DEBUG: ProcessDocument returned {blocks.Count} block(s).");
 
-                // Step 3: Reverse if ascending
+                // Reverse if ascending
                 if (ascOrDesc == "A")
                 {
                     // This reverses block order only. Contributions inside each block keep their
@@ -98,12 +98,12 @@ namespace DocxFormatterApp
                     Console.WriteLine("Keeping newest first (descending order).");
                 }
 
-                // Step 4: Build the formatted text
+                // Build the formatted text
                 string formattedContent = BuildFormattedContent(blocks, replyUsername);
                 Console.WriteLine("DEBUG: Formatted Content:");
                 Console.WriteLine(formattedContent);
 
-                // Step 5: Write to new DOCX
+                // Write to new DOCX
                 CreateOutputDocx(outputPath, blocks, formattedContent);
                 Console.WriteLine("Document formatting complete. Check the output file.");
             }
@@ -117,7 +117,7 @@ namespace DocxFormatterApp
 
         /*
          * ------------------------------------------------------------------
-         * PREPROCESSING: Detect Quote Font Size
+         * Detect Quote Font Size
          * ------------------------------------------------------------------
          * 
          * This method scans every non-empty paragraph in the document and skips:
@@ -199,7 +199,7 @@ namespace DocxFormatterApp
             }
         }
 
-        // PASS 1: Process Document (with dynamic quote size)
+        // Process Document (with dynamic quote size)
         private static List<ConversationBlock> ProcessDocument(string inputPath, int dynamicLargeSize)
         {
             List<ConversationBlock> blocks = new List<ConversationBlock>();
@@ -222,20 +222,16 @@ namespace DocxFormatterApp
                     // Determine the dominant font size for this paragraph 
                     int fontSize = GetDominantFontSize(para, wordDoc);
 
-                    // Factor 1 (now adaptive):
                     bool isLarge = (fontSize >= dynamicLargeSize);
 
-                    // Factor 2:
                     bool isGreen = IsGreenParagraph(para, wordDoc);
 
-                    // Factor 3:
                     bool isQuoteStyle = IsQuoteStyled(para, wordDoc);
 
                     // If paragraph is large, or docx style says "quote", we treat as quote
                     // Otherwise we treat it as Ixviro unless it's green or a link => new block
                     bool isQuote = isLarge || isQuoteStyle;
 
-                    // Factor 4:
                     var (linkUrl, linkText) = GetFirstHyperlinkWithText(para, mainPart);
                     bool hasLink = !string.IsNullOrEmpty(linkUrl);
 
