@@ -563,8 +563,8 @@ namespace DocxFormatterApp
                 bool hasQuote = merged.Any(c => c.Type == ContributionType.PersonQuote ||
                                                 c.Type == ContributionType.Quote);
 
-                bool firstReply = false;
-                bool firstQuote = false;
+                bool firstReplyWritten = false;
+                bool firstQuoteWritten = false;
 
                 foreach (var c in merged)
                 {
@@ -572,20 +572,20 @@ namespace DocxFormatterApp
                     {
                         // Only the first quote in a block is "Someone wrote:" and later quotes are
                         // "Quote:". This depends on position, not on PersonQuote versus Quote.
-                        if (!firstQuote)
+                        if (!firstQuoteWritten)
                             sb.AppendLine("Someone wrote:");
                         else
                             sb.AppendLine("Quote:");
                         sb.AppendLine(c.Text);
                         sb.AppendLine();
-                        firstQuote = true;
+                        firstQuoteWritten = true;
                     }
                     else
                     {
-                        if (!firstReply)
+                        if (!firstReplyWritten)
                         {
                             sb.AppendLine(hasQuote ? $"{replyUsername} replied:" : $"{replyUsername} said:");
-                            firstReply = true;
+                            firstReplyWritten = true;
                         }
                         else
                         {
